@@ -58,6 +58,36 @@ namespace Tests {
             Assert.Null(Registry.LocalMachine.OpenSubKey(BackupPath));
         }
 
+        [Fact]
+        public void RestorePutsTheBackupBackAndRestartsTheService() {
+            AddServers(BackupPath, "server1", "server2");
+            AddServers(ListPath, "server1", "added");
+            string status = Path.Combine(Temp, "Codemeter.exe.status");
+            File.WriteAllText(status, "Running");
+
+            Assert.Equal(0, Run("CodeMeterUtil", "RestoreServerSearchList"));
+
+            using (RegistryKey list = Registry.LocalMachine.OpenSubKey(ListPath)) {
+                Assert.Equal(new[] { "server1", "server2" }, list.GetSubKeyNames().OrderBy(name => name));
+            }
+            Assert.Null(Registry.LocalMachine.OpenSubKey(BackupPath));
+            Assert.Equal("Running", File.ReadAllText(status));
+            string log = File.ReadAllText(Assert.Single(Directory.GetFiles(Temp, "CodeMeterUtil_*.txt")));
+            Assert.Contains("Codemeter service stopped", log);
+            Assert.Contains("Codemeter service started", log);
+        }
+
+        [Fact]
+        public void RestoreWithoutABackupLeavesTheList() {
+            AddServers(ListPath, "added");
+
+            Assert.Equal(0, Run("CodeMeterUtil", "RestoreServerSearchList"));
+
+            using (RegistryKey list = Registry.LocalMachine.OpenSubKey(ListPath)) {
+                Assert.Equal(new[] { "added" }, list.GetSubKeyNames());
+            }
+        }
+
         [Theory]
         [InlineData("", 2)]
         [InlineData("Unknown", 3)]
