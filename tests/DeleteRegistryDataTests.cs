@@ -5,7 +5,6 @@ namespace Tests {
     public class DeleteRegistryDataTests : ExeTest {
         private const string KeyPath = @"SOFTWARE\DeleteRegistryDataTests";
 
-
         [Fact]
         public void DeletesTheValueUnderEitherHive() {
             foreach (RegistryKey hive in new[] { Registry.LocalMachine, Registry.CurrentUser }) {
