@@ -26,9 +26,10 @@ namespace CodeMeterUtil {
             }
 
             foreach (string sourceSubKeyName in sourceKey.GetSubKeyNames()) {
-                RegistryKey sourceSubKey = sourceKey.OpenSubKey(sourceSubKeyName);
-                RegistryKey destSubKey = destinationKey.CreateSubKey(sourceSubKeyName);
-                RecurseCopyKey(sourceSubKey, destSubKey);
+                using (RegistryKey sourceSubKey = sourceKey.OpenSubKey(sourceSubKeyName))
+                using (RegistryKey destSubKey = destinationKey.CreateSubKey(sourceSubKeyName)) {
+                    RecurseCopyKey(sourceSubKey, destSubKey);
+                }
             }
         }
 
@@ -65,6 +66,9 @@ namespace CodeMeterUtil {
                 Trace.TraceInformation("ServerSearchListBackup key created");
                 RecurseCopyKey(codemeterServers, omBackup);
                 Trace.TraceInformation("ServerSearchList backed up");
+                omBackup.Close();
+                omServers.Close();
+                codemeterServers.Close();
             } else {
                 Trace.TraceInformation("ServerSearchList not found");
             }
@@ -109,6 +113,7 @@ namespace CodeMeterUtil {
             if (key != null) {
                 key.DeleteSubKeyTree("ServerSearchListBackup");
                 Trace.TraceInformation("ServerSearchListBackup deleted");
+                key.Close();
             }
         }
 
@@ -135,6 +140,9 @@ namespace CodeMeterUtil {
                     Trace.TraceInformation("ServerSearchList created");
                     RecurseCopyKey(omServers, cmList);
                     Trace.TraceInformation("ServerSearchList restored");
+                    cmList.Close();
+                    codemeterServers.Close();
+                    omServers.Close();
 
                     // The backup is removed only after the copy succeeded, because an exception in
                     // RecurseCopyKey skips this line and leaves it for a later retry.
@@ -143,6 +151,7 @@ namespace CodeMeterUtil {
                     RestartCMService();
                 } else {
                     Trace.TraceInformation(@"SOFTWARE\WIBU-SYSTEMS\CodeMeter\Server\CurrentVersion not found");
+                    omServers.Close();
                 }
             } else {
                 Trace.TraceInformation("ServerSearchListBackup not found");
