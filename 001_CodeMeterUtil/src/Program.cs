@@ -18,11 +18,11 @@ namespace CodeMeterUtil {
         /// name are overwritten.
         /// </summary>
         private static void RecurseCopyKey(RegistryKey sourceKey, RegistryKey destinationKey) {
-            foreach (string value in sourceKey.GetValueNames()) {
-                object objValue = sourceKey.GetValue(value);
-                RegistryValueKind valueKind = sourceKey.GetValueKind(value);
+            foreach (string valueName in sourceKey.GetValueNames()) {
+                object objValue = sourceKey.GetValue(valueName);
+                RegistryValueKind valueKind = sourceKey.GetValueKind(valueName);
 
-                destinationKey.SetValue(value, objValue, valueKind);
+                destinationKey.SetValue(valueName, objValue, valueKind);
             }
 
             foreach (string sourceSubKeyName in sourceKey.GetSubKeyNames()) {
