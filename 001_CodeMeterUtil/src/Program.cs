@@ -40,34 +40,34 @@ namespace CodeMeterUtil {
             if (codemeterServers != null) {
                 Trace.TraceInformation("ServerSearchList key found");
 
-                RegistryKey omServers = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\OPEN MIND", true);
-                if (omServers == null) {
+                RegistryKey openMind = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\OPEN MIND", true);
+                if (openMind == null) {
                     Trace.TraceInformation("OPEN MIND key not found");
 
                     // Creating the parent requires write access to SOFTWARE, which normally needs
                     // an elevated process; without it an exception reaches Main and the exit code
                     // stays 1.
-                    omServers = Registry.LocalMachine.OpenSubKey("SOFTWARE", true).CreateSubKey("OPEN MIND");
+                    openMind = Registry.LocalMachine.OpenSubKey("SOFTWARE", true).CreateSubKey("OPEN MIND");
                     Trace.TraceInformation("OPEN MIND key created");
                 }
 
-                RegistryKey omBackup = omServers.OpenSubKey("ServerSearchListBackup", true);
+                RegistryKey omBackup = openMind.OpenSubKey("ServerSearchListBackup", true);
                 if (omBackup != null) {
                     Trace.TraceInformation("ServerSearchListBackup key found");
 
                     // The handle is closed before the subtree is deleted so the old backup is
                     // removed completely and a fresh copy never merges with stale entries.
                     omBackup.Close();
-                    omServers.DeleteSubKeyTree("ServerSearchListBackup");
+                    openMind.DeleteSubKeyTree("ServerSearchListBackup");
                     Trace.TraceInformation("ServerSearchListBackup key deleted");
                 }
                 
-                omBackup = omServers.CreateSubKey("ServerSearchListBackup");
+                omBackup = openMind.CreateSubKey("ServerSearchListBackup");
                 Trace.TraceInformation("ServerSearchListBackup key created");
                 RecurseCopyKey(codemeterServers, omBackup);
                 Trace.TraceInformation("ServerSearchList backed up");
                 omBackup.Close();
-                omServers.Close();
+                openMind.Close();
                 codemeterServers.Close();
             } else {
                 Trace.TraceInformation("ServerSearchList not found");
