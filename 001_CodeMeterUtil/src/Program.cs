@@ -122,26 +122,26 @@ namespace CodeMeterUtil {
             if (omServers != null) {
                 Trace.TraceInformation("ServerSearchListBackup key found");
 
-                RegistryKey codemeterServers = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WIBU-SYSTEMS\CodeMeter\Server\CurrentVersion", true);
-                if (codemeterServers != null) {
+                RegistryKey currentVersion = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WIBU-SYSTEMS\CodeMeter\Server\CurrentVersion", true);
+                if (currentVersion != null) {
                     Trace.TraceInformation(@"SOFTWARE\WIBU-SYSTEMS\CodeMeter\Server\CurrentVersion found");
 
-                    RegistryKey cmList = codemeterServers.OpenSubKey("ServerSearchList", true);
+                    RegistryKey cmList = currentVersion.OpenSubKey("ServerSearchList", true);
                     if (cmList != null) {
                         Trace.TraceInformation("ServerSearchList found");
 
                         cmList.Close();
                         // The existing list is replaced wholesale rather than merged, so servers
                         // added since the backup are lost.
-                        codemeterServers.DeleteSubKeyTree("ServerSearchList");
+                        currentVersion.DeleteSubKeyTree("ServerSearchList");
                         Trace.TraceInformation("ServerSearchList deleted");
                     }
-                    cmList = codemeterServers.CreateSubKey("ServerSearchList");
+                    cmList = currentVersion.CreateSubKey("ServerSearchList");
                     Trace.TraceInformation("ServerSearchList created");
                     RecurseCopyKey(omServers, cmList);
                     Trace.TraceInformation("ServerSearchList restored");
                     cmList.Close();
-                    codemeterServers.Close();
+                    currentVersion.Close();
                     omServers.Close();
 
                     // The backup is removed only after the copy succeeded, because an exception in
